@@ -118,14 +118,37 @@ sealed partial class MirrorForm : Form {
                     sw.Restart();
                     frames = 0;
                 }
-                // The old image is disposed only after the swap, so the view never paints a
-                // disposed bitmap.
-                BeginInvoke(() => { var prev = _view.Image; _view.Image = bmp; _last = bmp; if (prev != null && prev != bmp) prev.Dispose(); });
+                Show(bmp);
             } catch (OperationCanceledException) { return true; }
             catch { if (++misses >= 3) return false; await Task.Delay(300); }
         }
         return true;
     }
+
+    // ---- Weg 2: adb-Bildschirmkopie (langsamer) ---------------------------------
+    async Task AdbLoop(int frames) {
+        // While adb is not found, the search repeats on every fallback.
+        _adb ??= FindAdb();
+        for (int i = 0; i < frames && !_cts.IsCancellationRequested; i++) {
+            var png = _adb is null ? null : await Adb("exec-out screencap -p");
+            Bitmap? bmp = null;
+            try { if (png is { Length: > 0 }) bmp = new Bitmap(new MemoryStream(png)); } catch { }
+            if (bmp is null) {
+                if (_cts.IsCancellationRequested) return;
+                Status(_adb is null ? "adb nicht gefunden – keine Bildschirmkopie möglich." : "adb liefert kein Bild (Handy verbunden und entsperrt?).");
+                // Kurz warten, damit Loop nicht im Kreis läuft.
+                await Task.WhenAny(Task.Delay(2000, _cts.Token));
+                return;
+            }
+            _dev = bmp.Size;
+            Status($"adb-Bildschirmkopie · {bmp.Width}×{bmp.Height} · langsamer");
+            Show(bmp);
+        }
+    }
+
+    // The old image is disposed only after the swap, so the view never paints a
+    // disposed bitmap.
+    void Show(Bitmap bmp) => BeginInvoke(() => { var prev = _view.Image; _view.Image = bmp; _last = bmp; if (prev != null && prev != bmp) prev.Dispose(); });
 
     async Task Loop() {
         while (!_cts.IsCancellationRequested) {
