@@ -118,7 +118,7 @@ sealed partial class MirrorForm : Form {
                     sw.Restart();
                     frames = 0;
                 }
-                Show(bmp);
+                ShowFrame(bmp);
             } catch (OperationCanceledException) { return true; }
             catch { if (++misses >= 3) return false; await Task.Delay(300); }
         }
@@ -134,7 +134,6 @@ sealed partial class MirrorForm : Form {
             Bitmap? bmp = null;
             try { if (png is { Length: > 0 }) bmp = new Bitmap(new MemoryStream(png)); } catch { }
             if (bmp is null) {
-                if (_cts.IsCancellationRequested) return;
                 Status(_adb is null ? "adb nicht gefunden – keine Bildschirmkopie möglich." : "adb liefert kein Bild (Handy verbunden und entsperrt?).");
                 // Kurz warten, damit Loop nicht im Kreis läuft.
                 await Task.WhenAny(Task.Delay(2000, _cts.Token));
@@ -142,13 +141,13 @@ sealed partial class MirrorForm : Form {
             }
             _dev = bmp.Size;
             Status($"adb-Bildschirmkopie · {bmp.Width}×{bmp.Height} · langsamer");
-            Show(bmp);
+            ShowFrame(bmp);
         }
     }
 
     // The old image is disposed only after the swap, so the view never paints a
     // disposed bitmap.
-    void Show(Bitmap bmp) => BeginInvoke(() => { var prev = _view.Image; _view.Image = bmp; _last = bmp; if (prev != null && prev != bmp) prev.Dispose(); });
+    void ShowFrame(Bitmap bmp) => BeginInvoke(() => { var prev = _view.Image; _view.Image = bmp; _last = bmp; if (prev != null && prev != bmp) prev.Dispose(); });
 
     async Task Loop() {
         while (!_cts.IsCancellationRequested) {
