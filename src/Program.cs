@@ -102,8 +102,9 @@ sealed partial class MirrorForm : Form {
             try {
                 using var r = await Http.GetAsync("http://127.0.0.1:4751/api/mirror/frame?since=" + seq, _cts.Token);
                 if (r.StatusCode == System.Net.HttpStatusCode.NoContent || !r.IsSuccessStatusCode) {
-                    // Three misses in a row switch to adb. Any frame resets the count.
-                    if (++misses >= 3) return false; // Agent offensichtlich nicht erreichbar → ADB-Weg
+                    // Three failed answers in a row switch to adb; 204 is no miss. Any frame resets the count.
+                    if (r.StatusCode != System.Net.HttpStatusCode.NoContent && ++misses >= 3) return false; // Agent offensichtlich nicht erreichbar → ADB-Weg
+                    await Task.Delay(100, _cts.Token);
                     continue;
                 }
                 misses = 0;
@@ -119,7 +120,7 @@ sealed partial class MirrorForm : Form {
                     frames = 0;
                 }
                 ShowFrame(bmp);
-            } catch (OperationCanceledException) { return true; }
+            } catch (OperationCanceledException) when (_cts.IsCancellationRequested) { return true; }
             catch { if (++misses >= 3) return false; await Task.Delay(300); }
         }
         return true;

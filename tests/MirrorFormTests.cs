@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Net;
 using System.Reflection;
 using Xunit;
 
@@ -121,6 +122,31 @@ public class MirrorFormTests {
         Thread.Sleep(2000);
         Assert.Equal(requests, _agentLines);
     });
+
+    // The rules that the agent loop rests on.
+
+    [Fact]
+    public void AgentThatIsSlowOrHasNoNewFrameIsKept() {
+        // An agent that lets the first request run past the 4 s timeout, then has no new frame.
+        int requests = 0;
+        using var agent = new HttpListener();
+        agent.Prefixes.Add("http://127.0.0.1:4751/");
+        agent.Start();
+        new Thread(() => {
+            try {
+                agent.GetContext();
+                while (true) { var ctx = agent.GetContext(); Interlocked.Increment(ref requests); ctx.Response.StatusCode = 204; ctx.Response.Close(); }
+            } catch { }
+        }) { IsBackground = true }.Start();
+        using var form = new MirrorForm();
+        form.Show();
+        var status = Find<Label>(form);
+        Assert.True(WaitFor(() => status.Text.Contains("adb") || requests >= 5));
+        Assert.DoesNotContain("adb", status.Text);
+        Thread.Sleep(1000);
+        Assert.InRange(requests, 5, 30); // a pause between polls
+        form.Close();
+    }
 
     // The rules that clicks rest on.
 
